@@ -110,6 +110,9 @@ namespace SolvaTec.Setup.Tests {
                 Assert.Equal("閉じる", SetupText.T("閉じる", "Close"));
                 SetupText.Current = "en";
                 Assert.Equal("Close", SetupText.T("閉じる", "Close"));
+                SetupText.Current = "de";
+                Assert.Equal("Schließen", SetupText.T("閉じる", "Close"));
+                Assert.Equal("Setup could not start.", SetupText.T("セットアップを開始できませんでした。", "Setup could not start."));
             }
             finally { SetupText.Current = saved; }
         }

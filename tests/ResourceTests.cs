@@ -1,4 +1,4 @@
-using System.Linq;
+using System.IO;
 using SolvaTec.Setup;
 using Xunit;
 
@@ -6,8 +6,17 @@ namespace SolvaTec.Setup.Tests {
     public class ResourceTests {
         [Fact]
         public void WindowResourcesAreEmbedded() {
-            var names = typeof(SetupWindow).Assembly.GetManifestResourceNames();
+            var names = typeof(SetupText).Assembly.GetManifestResourceNames();
             foreach (var name in new[] { "Setup.Window.xaml", "Setup.Icon.png", "Setup.Brand.png" }) Assert.Contains(name, names);
+        }
+
+        [Fact]
+        public void EveryLanguageHasALicence() {
+            foreach (var code in SetupText.Codes)
+                using (var stream = typeof(SetupText).Assembly.GetManifestResourceStream("Setup.Eula." + code)) {
+                    Assert.NotNull(stream);
+                    Assert.NotEmpty(new StreamReader(stream).ReadToEnd().Trim());
+                }
         }
     }
 }
