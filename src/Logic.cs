@@ -76,6 +76,7 @@ namespace SolvaTec.Setup {
   [DllImport("msi.dll")] public static extern uint MsiSetExternalUIRecord(Handler handler,uint filter,IntPtr context,out Handler previous);
   [DllImport("msi.dll")] public static extern int MsiRecordGetInteger(IntPtr record,uint field);
   [DllImport("msi.dll",CharSet=CharSet.Unicode)] public static extern uint MsiRecordGetString(IntPtr record,uint field,StringBuilder value,ref uint length);
+  [DllImport("msi.dll",CharSet=CharSet.Unicode)] public static extern uint MsiFormatRecord(IntPtr install,IntPtr record,StringBuilder value,ref uint length);
   [DllImport("msi.dll",CharSet=CharSet.Unicode)] public static extern int MsiQueryProductState(string product);
   [DllImport("msi.dll",CharSet=CharSet.Unicode)] public static extern uint MsiEnumRelatedProducts(string upgrade,uint reserved,uint index,StringBuilder product);
   [DllImport("msi.dll",CharSet=CharSet.Unicode)] public static extern uint MsiGetProductInfo(string product,string property,StringBuilder value,ref uint length);
@@ -85,6 +86,7 @@ namespace SolvaTec.Setup {
   /// at 16384, so longer fields come back as "".
   /// </summary>
   public static string Field(IntPtr record,uint field) {uint n=0;MsiRecordGetString(record,field,null,ref n);StringBuilder text=new StringBuilder((int)Math.Min(n+1,16384));uint length=(uint)text.Capacity;return MsiRecordGetString(record,field,text,ref length)==0?text.ToString():"";}
+  public static string Format(IntPtr record) {uint n=0;MsiFormatRecord(IntPtr.Zero,record,null,ref n);StringBuilder text=new StringBuilder((int)n+1);uint length=(uint)text.Capacity;return MsiFormatRecord(IntPtr.Zero,record,text,ref length)==0?text.ToString():"";}
   /// <summary>
   /// Values of 1024 characters or more come back as "".
   /// </summary>
@@ -123,7 +125,7 @@ namespace SolvaTec.Setup {
     // Answering cancel to a files-in-use message ends the run instead of waiting on a dialog, and
     // leaves a hint in LastError.
     if (message==0x05000000 || message==0x19000000) {LastError=SetupText.T("FXOのファイルが使用中です。FXOとCLIを閉じてから再試行してください。", "FXO files are in use. Close FXO and its CLI, then try again.");return 2;}
-    if (message==0x01000000 || message==0x02000000 || message==0x00000000) LastError=Msi.Field(record,0);
+    if (message==0x01000000 || message==0x02000000 || message==0x00000000) LastError=Msi.Format(record);
     // Returning 0 leaves the message to the internal UI level.
     return 0;
    } catch {LastError=SetupText.T("インストール状況の取得に失敗しました。", "Could not retrieve installation progress.");return 2;}
