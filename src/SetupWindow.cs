@@ -154,7 +154,7 @@ namespace SolvaTec.Setup {
             for (uint i = 0;; i++) {
                 // 39 characters hold a braced 38-character product code plus the terminating null.
                 var buffer = new System.Text.StringBuilder(39);
-                uint error = Msi.MsiEnumRelatedProducts("{BB722825-799E-5400-A6F9-3CC6E58790C7}", 0, i, buffer);
+                uint error = Msi.MsiEnumRelatedProducts(Metadata.UpgradeCode, 0, i, buffer);
                 // 259 is ERROR_NO_MORE_ITEMS, the normal end of the related-product enumeration.
                 // Any other non-zero code stops detection with an exception.
                 if (error == 259) break;
@@ -163,14 +163,14 @@ namespace SolvaTec.Setup {
                 // broken entries are skipped.
                 if (Msi.MsiQueryProductState(buffer.ToString()) != 5) continue;
                 existingVersion = Msi.Info(buffer.ToString(), "VersionString");
-                if (!Version.TryParse(existingVersion, out var existing) || !Version.TryParse("1.14.8", out var current)) throw new InvalidDataException("導入済みバージョンを確認できません。");
+                if (!Version.TryParse(existingVersion, out var existing) || !Version.TryParse(Metadata.Version, out var current)) throw new InvalidDataException("導入済みバージョンを確認できません。");
                 // A higher installed version blocks setup. An equal version also blocks unless it
                 // carries this package's own product code, so only the matching product reaches
                 // Maintenance.
-                if (existing > current || (existing == current && !buffer.ToString().Equals("{4E7E09F6-F98B-4C87-A7DE-801A5690F70F}", StringComparison.OrdinalIgnoreCase))) { blocked = true; blockReason = "newer"; }
+                if (existing > current || (existing == current && !buffer.ToString().Equals(Metadata.ProductCode, StringComparison.OrdinalIgnoreCase))) { blocked = true; blockReason = "newer"; }
                 // This package's own product code means "installed" (Maintenance). A lower version
                 // under another code switches to upgrade mode, which locks the folder choice.
-                if (buffer.ToString().Equals("{4E7E09F6-F98B-4C87-A7DE-801A5690F70F}", StringComparison.OrdinalIgnoreCase)) installed = true;
+                if (buffer.ToString().Equals(Metadata.ProductCode, StringComparison.OrdinalIgnoreCase)) installed = true;
                 else if (existing < current) upgrading = true;
                 var location = Msi.Info(buffer.ToString(), "InstallLocation");
                 // With several related products, the last one enumerated decides the directory.
@@ -283,7 +283,7 @@ namespace SolvaTec.Setup {
             Window.Title = L("FXO — セットアップ", "FXO — Setup");
             Text("WelcomeTitle", "制作の次の一歩を。", "Your next step in creating.");
             Text("WelcomeBody", "FXOを、このPCへ。\n準備ができたら、はじめましょう。", "Bring FXO to this PC.\nLet's get you set up.");
-            C<TextBlock>("WelcomeVersion").Text = SetupText.F("バージョン {0} · Windows 10 / 11 · x64", "Version {0} · Windows 10 / 11 · x64", "1.14.8");
+            C<TextBlock>("WelcomeVersion").Text = SetupText.F("バージョン {0} · Windows 10 / 11 · x64", "Version {0} · Windows 10 / 11 · x64", Metadata.Version);
             Text("HeroLabel", "あなたの制作に、FXOを。", "Make room for FXO.");
             Text("HeroBody", "GTA V / FiveM 向け\n制作ツール", "Creation tools for\nGTA V / FiveM");
             Text("OptionsEyebrow", "セットアップ", "SETUP");
@@ -292,7 +292,7 @@ namespace SolvaTec.Setup {
             Text("DirectoryLabel", "インストール先", "Installation folder");
             Button("Browse", "変更", "Change");
             // Ceiling rounds 63.77… up to 64 MB.
-            double mb = Math.Ceiling(63.77738571166992);
+            double mb = Math.Ceiling(Metadata.InstalledBytes / 1048576.0);
             C<TextBlock>("Storage").Text = SetupText.F("アプリ本体 約 {0} MB · 一時ファイル用に追加の空き容量が必要です。", "App files: about {0} MB · Additional free space is needed for temporary files.", mb);
             Text("OptionsNote", "続けると使用許諾契約を確認できます。\nインストール時には、Windowsから管理者の許可を求められることがあります。\nWebView2が未導入の場合は、インターネット接続が必要です。", "Next, review the license agreement.\nWindows may ask for administrator permission during installation.\nAn internet connection is needed if WebView2 is not installed.");
             Text("LicenseTitle", "ご利用の前に。", "Before you begin.");
@@ -301,7 +301,7 @@ namespace SolvaTec.Setup {
             Text("ProgressTitle", operation == InstallOperation.Remove ? "FXOを削除しています。" : operation == InstallOperation.Repair ? "FXOを整えています。" : "もうすぐ、使い始められます。", operation == InstallOperation.Remove ? "Removing FXO." : operation == InstallOperation.Repair ? "Getting FXO back in shape." : "Making space for your next idea.");
             Text("ProgressBody", "Windows Installerが処理しています。\n完了するまで、この画面を開いたままにしてください。", "Windows Installer is working.\nKeep this window open until it finishes.");
             Text("MaintenanceTitle", "FXOは、このPCにあります。", "FXO is already here.");
-            C<TextBlock>("MaintenanceBody").Text = SetupText.F("バージョン {0} がインストールされています。\n動作に問題がある場合は、アプリのファイルを修復できます。", "Version {0} is installed.\nIf something isn't working, you can repair the app files.", "1.14.8");
+            C<TextBlock>("MaintenanceBody").Text = SetupText.F("バージョン {0} がインストールされています。\n動作に問題がある場合は、アプリのファイルを修復できます。", "Version {0} is installed.\nIf something isn't working, you can repair the app files.", Metadata.Version);
             Button("Repair", "FXOを修復", "Repair FXO");
             Button("Remove", "アンインストール", "Uninstall");
             Button("OpenLog", "ログを開く", "Open log");
@@ -388,7 +388,7 @@ namespace SolvaTec.Setup {
                 string en = result.Cancelled ? "Windows Installer has finished cancelling.\nReopen setup to try again." : result.Code == 1618 ? "Another installation is running. Wait for it to finish and try again." : "Close FXO, check free space and administrator permissions, then try again.";
                 Text("CompleteBody", ja, en);
             }
-            C<TextBlock>("CompleteDetail").Text = result.Success ? "FXO 1.14.8" : L("終了コード: ", "Exit code: ") + result.Code + "\n" + Limit(result.Detail, 240);
+            C<TextBlock>("CompleteDetail").Text = result.Success ? "FXO " + Metadata.Version : L("終了コード: ", "Exit code: ") + result.Code + "\n" + Limit(result.Detail, 240);
             C<Button>("OpenLog").Visibility = !string.IsNullOrEmpty(logPath) && File.Exists(logPath) ? Visibility.Visible : Visibility.Collapsed;
         }
 
@@ -423,7 +423,7 @@ namespace SolvaTec.Setup {
             else if (page == "Complete") {
                 if (CanLaunch && !preview) {
                     try {
-                        var location = Msi.Info("{4E7E09F6-F98B-4C87-A7DE-801A5690F70F}", "InstallLocation");
+                        var location = Msi.Info(Metadata.ProductCode, "InstallLocation");
                         // Falls back to the chosen folder when the installer reports no location.
                         if (String.IsNullOrEmpty(location)) location = directory;
                         string program = Path.Combine(InstallSafety.DirectoryPath(location), "fxo-desktop.exe");
@@ -502,12 +502,11 @@ namespace SolvaTec.Setup {
                 try {
                     using (var packaged = Resource("Payload.msi"))
                     using (var file = new FileStream(msi, FileMode.CreateNew, FileAccess.Write, FileShare.None)) packaged.CopyTo(file);
-                    // The extracted package must match its exact embedded length of 28164096 bytes
-                    // (about 26.9 MiB).
-                    if (new FileInfo(msi).Length != 28164096L) throw new InvalidDataException(SetupText.T("インストールデータのサイズが一致しません。", "The installation data size does not match."));
+                    // The extracted package must match its exact embedded length.
+                    if (new FileInfo(msi).Length != Metadata.PackageBytes) throw new InvalidDataException(SetupText.T("インストールデータのサイズが一致しません。", "The installation data size does not match."));
                     // A cancel requested during extraction returns 1602 (ERROR_INSTALL_USEREXIT)
                     // without starting the installer.
-                    return engine.CancelRequested ? new InstallResult { Code = 1602 } : engine.Run(msi, "b088fc461e11104d1e002a8027c9cba1a9810493a2106bea3255ae4d7540d094", "{4E7E09F6-F98B-4C87-A7DE-801A5690F70F}", directory, operation, logPath, owner);
+                    return engine.CancelRequested ? new InstallResult { Code = 1602 } : engine.Run(msi, Metadata.Sha256, Metadata.ProductCode, directory, operation, logPath, owner);
                 }
                 finally {
                     // Best-effort cleanup. The non-recursive delete leaves the folder if anything
