@@ -52,7 +52,6 @@ namespace SolvaTec.Setup {
         string existingVersion = "";
         string migrationStatus = "";
         readonly string[] pages = { "Welcome", "Options", "License", "Progress", "Complete", "Maintenance" };
-        readonly string[] eulaCodes = SetupText.Codes, eulaNames = SetupText.Names;
         bool loading, busy, preview, blocked, installed, upgrading;
         InstallOperation operation;
         InstallResult result;
@@ -78,8 +77,8 @@ namespace SolvaTec.Setup {
             SetupText.Current = SetupText.Resolve(CultureInfo.CurrentUICulture.Name);
             foreach (var name in SetupText.Names) C<ComboBox>("Language").Items.Add(name);
             C<ComboBox>("Language").SelectedIndex = Array.IndexOf(SetupText.Codes, SetupText.Current);
-            for (int i = 0; i < eulaCodes.Length; i++) C<ComboBox>("LicenseLanguage").Items.Add(eulaNames[i]);
-            // This relies on eulaCodes being SetupText.Codes, so both lists share indexes.
+            foreach (var name in SetupText.Names) C<ComboBox>("LicenseLanguage").Items.Add(name);
+            // Both lists hold SetupText.Names, so they share indexes.
             C<ComboBox>("LicenseLanguage").SelectedIndex = C<ComboBox>("Language").SelectedIndex;
             directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "FXO");
             if (!preview) DetectInstallation();
@@ -252,7 +251,7 @@ namespace SolvaTec.Setup {
             int selected = C<ComboBox>("LicenseLanguage").SelectedIndex;
             // With no selection, the licence text is left unchanged.
             if (selected < 0) return;
-            using (var reader = new StreamReader(Resource("Eula." + eulaCodes[selected]), System.Text.Encoding.UTF8))
+            using (var reader = new StreamReader(Resource("Eula." + SetupText.Codes[selected]), System.Text.Encoding.UTF8))
                 C<TextBox>("LicenseText").Text = reader.ReadToEnd();
             C<CheckBox>("Accept").IsChecked = false;
         }
