@@ -534,16 +534,16 @@ namespace SolvaTec.Setup {
             foreach (var language in SetupText.Codes) {
                 C<ComboBox>("Language").SelectedIndex = Array.IndexOf(SetupText.Codes, language);
                 C<ComboBox>("LicenseLanguage").SelectedIndex = Array.IndexOf(SetupText.Codes, language);
-                foreach (var page in new[] { "Welcome", "Options", "License", "Progress", "Complete", "Maintenance", "Error", "Cancelled", "Reboot", "PreviousInstaller", "NewerVersion", "LegacyRemaining", "LegacyRemoved", "LegacyOpenError", "LegacyCheckError" }) {
-                    bool nsis = page == "PreviousInstaller" || page == "LegacyRemaining" || page == "LegacyOpenError" || page == "LegacyCheckError";
+                foreach (var state in new[] { "Welcome", "Options", "License", "Progress", "Complete", "Maintenance", "Error", "Cancelled", "Reboot", "PreviousInstaller", "NewerVersion", "LegacyRemaining", "LegacyRemoved", "LegacyOpenError", "LegacyCheckError" }) {
+                    bool nsis = state == "PreviousInstaller" || state == "LegacyRemaining" || state == "LegacyOpenError" || state == "LegacyCheckError";
                     // blockReason is set to "newer" even when not blocked. It is read only
                     // together with blocked.
-                    blocked = nsis || page == "NewerVersion"; blockReason = nsis ? "nsis" : "newer"; existingVersion = "1.15.0";
-                    migrationStatus = page == "LegacyRemaining" ? "remaining" : page == "LegacyRemoved" ? "removed" : page == "LegacyOpenError" ? "open-error" : page == "LegacyCheckError" ? "check-error" : "";
-                    result = new InstallResult { Code = page == "Error" ? 1603u : page == "Cancelled" ? 1602u : page == "Reboot" ? 3010u : 0u, Detail = page == "Error" ? L("インストール処理が完了していません。ログを確認してください。", "Installation did not complete. Please check the log.") : "" };
+                    blocked = nsis || state == "NewerVersion"; blockReason = nsis ? "nsis" : "newer"; existingVersion = "1.15.0";
+                    migrationStatus = state == "LegacyRemaining" ? "remaining" : state == "LegacyRemoved" ? "removed" : state == "LegacyOpenError" ? "open-error" : state == "LegacyCheckError" ? "check-error" : "";
+                    result = new InstallResult { Code = state == "Error" ? 1603u : state == "Cancelled" ? 1602u : state == "Reboot" ? 3010u : 0u, Detail = state == "Error" ? L("インストール処理が完了していません。ログを確認してください。", "Installation did not complete. Please check the log.") : "" };
                     // Blocked states and LegacyRemoved show on Welcome. Error, Cancelled and
                     // Reboot show on Complete.
-                    Show(blocked || page == "LegacyRemoved" ? "Welcome" : page == "Error" || page == "Cancelled" || page == "Reboot" ? "Complete" : page);
+                    Show(blocked || state == "LegacyRemoved" ? "Welcome" : state == "Error" || state == "Cancelled" || state == "Reboot" ? "Complete" : state);
                     C<ProgressBar>("ProgressBar").IsIndeterminate = false;
                     C<ProgressBar>("ProgressBar").Value = 64;
                     C<TextBlock>("ProgressPercent").Text = "64%";
@@ -553,7 +553,7 @@ namespace SolvaTec.Setup {
                         root.Measure(new Size(width, height));
                         root.Arrange(new Rect(0, 0, width, height));
                         root.UpdateLayout();
-                        string name = language + "-" + page.ToLowerInvariant() + "-" + width;
+                        string name = language + "-" + state.ToLowerInvariant() + "-" + width;
                         foreach (int scale in new[] { 1, 2 }) {
                             // 2x renders at 192 DPI: the same layout at twice the pixel density.
                             var bitmap = new RenderTargetBitmap(width * scale, height * scale, 96.0 * scale, 96.0 * scale, PixelFormats.Pbgra32);
