@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
-using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
@@ -14,8 +14,8 @@ using System.Windows.Interop;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
+using Microsoft.Win32;
 using Forms = System.Windows.Forms;
 
 namespace SolvaTec.Setup {
@@ -152,7 +152,7 @@ namespace SolvaTec.Setup {
             directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "FXO");
             for (uint i = 0;; i++) {
                 // 39 characters hold a braced 38-character product code plus the terminating null.
-                var buffer = new System.Text.StringBuilder(39);
+                var buffer = new StringBuilder(39);
                 uint error = Msi.MsiEnumRelatedProducts(Metadata.UpgradeCode, 0, i, buffer);
                 // 259 is ERROR_NO_MORE_ITEMS, the normal end of the related-product enumeration.
                 // Any other non-zero code stops detection with an exception.
@@ -177,9 +177,9 @@ namespace SolvaTec.Setup {
             }
             // An old-style uninstall entry in either hive and either registry view blocks with
             // reason "nsis". It runs last, so it overrides a "newer" reason set above.
-            foreach (var hive in new[] { Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryHive.LocalMachine })
-            foreach (var view in new[] { Microsoft.Win32.RegistryView.Registry64, Microsoft.Win32.RegistryView.Registry32 })
-            using (var root = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, view))
+            foreach (var hive in new[] { RegistryHive.CurrentUser, RegistryHive.LocalMachine })
+            foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
+            using (var root = RegistryKey.OpenBaseKey(hive, view))
             using (var legacy = root.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\FXO"))
             if (legacy != null && legacy.GetValue("UninstallString") != null) {
                 blocked = true;
@@ -251,7 +251,7 @@ namespace SolvaTec.Setup {
             int selected = C<ComboBox>("LicenseLanguage").SelectedIndex;
             // With no selection, the licence text is left unchanged.
             if (selected < 0) return;
-            using (var reader = new StreamReader(Resource("Eula." + SetupText.Codes[selected]), System.Text.Encoding.UTF8))
+            using (var reader = new StreamReader(Resource("Eula." + SetupText.Codes[selected]), Encoding.UTF8))
                 C<TextBox>("LicenseText").Text = reader.ReadToEnd();
             C<CheckBox>("Accept").IsChecked = false;
         }
@@ -424,7 +424,7 @@ namespace SolvaTec.Setup {
                     try {
                         var location = Msi.Info(Metadata.ProductCode, "InstallLocation");
                         // Falls back to the chosen folder when the installer reports no location.
-                        if (String.IsNullOrEmpty(location)) location = directory;
+                        if (string.IsNullOrEmpty(location)) location = directory;
                         string program = Path.Combine(InstallSafety.DirectoryPath(location), "fxo-desktop.exe");
                         if (!File.Exists(program)) throw new FileNotFoundException(L("スタートメニューからFXOを開いてください。", "Please open FXO from the Start menu."));
                         OpenFile(program);
@@ -530,7 +530,7 @@ namespace SolvaTec.Setup {
         public void Render(string output) {
             Directory.CreateDirectory(output);
             var root = (FrameworkElement)Window.Content;
-            var report = new System.Text.StringBuilder();
+            var report = new StringBuilder();
             foreach (var language in SetupText.Codes) {
                 C<ComboBox>("Language").SelectedIndex = Array.IndexOf(SetupText.Codes, language);
                 C<ComboBox>("LicenseLanguage").SelectedIndex = Array.IndexOf(SetupText.Codes, language);
@@ -575,7 +575,7 @@ namespace SolvaTec.Setup {
                     }
                 }
             }
-            File.WriteAllText(Path.Combine(output, "render-report.txt"), report.ToString(), System.Text.Encoding.UTF8);
+            File.WriteAllText(Path.Combine(output, "render-report.txt"), report.ToString(), Encoding.UTF8);
         }
 
         /// <summary>
