@@ -100,11 +100,6 @@ namespace SolvaTec.Setup {
   public string LastError="";
   public Action<int,bool,bool,string> OnProgress;
   InstallProgress progress=new InstallProgress();string action="";
-  /// <summary>
-  /// Native code holds only a raw pointer to the callback. This holder and the GC.KeepAlive in Run
-  /// keep the delegate from being collected while msi.dll can still call it.
-  /// </summary>
-  sealed class HandlerLifetime {public readonly Msi.Handler Value;public HandlerLifetime(Msi.Handler value) {Value=value;}}
   int Receive(IntPtr context,uint raw,IntPtr record) {
    // The message type sits in the top byte and the lower bits carry button and icon flags, so only
    // the masked value is compared.
@@ -136,10 +131,12 @@ namespace SolvaTec.Setup {
    using (FileStream stream=new FileStream(package,FileMode.Open,FileAccess.Read,FileShare.Read)) {
     InstallSafety.Verify(stream,hash);
     string properties=InstallSafety.Properties(operation,directory);
-    HandlerLifetime lifetime=new HandlerLifetime(Receive);
+    // Native code holds only a raw pointer to the callback. The GC.KeepAlive below keeps the
+    // delegate from being collected while msi.dll can still call it.
+    Msi.Handler handler=Receive;
     IntPtr owner=window; uint oldLevel=Msi.MsiSetInternalUI(0x202,ref owner);
     Msi.Handler oldHandler;
-    uint ui=Msi.MsiSetExternalUIRecord(lifetime.Value,0x2000F3F,IntPtr.Zero,out oldHandler);
+    uint ui=Msi.MsiSetExternalUIRecord(handler,0x2000F3F,IntPtr.Zero,out oldHandler);
     // The finally block is not entered yet, so the UI level is restored here before throwing.
     if (ui!=0) {Msi.MsiSetInternalUI(oldLevel,ref owner);throw new InvalidOperationException(SetupText.T("インストーラーを初期化できません。", "Could not initialize the installer."));}
     uint code;
@@ -148,7 +145,7 @@ namespace SolvaTec.Setup {
      // Removal goes by product code, but the package is still hashed first.
      code=operation==InstallOperation.Remove?Msi.MsiConfigureProductEx(product,0,2,properties):Msi.MsiInstallProduct(package,properties);
      return new InstallResult {Code=code,Detail=LastError};
-    } finally {Msi.MsiSetExternalUIRecord(oldHandler,0,IntPtr.Zero,out oldHandler);Msi.MsiSetInternalUI(oldLevel,ref owner);Msi.MsiEnableLog(0,null,0);GC.KeepAlive(lifetime);}
+    } finally {Msi.MsiSetExternalUIRecord(oldHandler,0,IntPtr.Zero,out oldHandler);Msi.MsiSetInternalUI(oldLevel,ref owner);Msi.MsiEnableLog(0,null,0);GC.KeepAlive(handler);}
    }
   }
  }
